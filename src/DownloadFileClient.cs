@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Welronix.AspNetCore.FileTransfer.Contracts;
 using Welronix.AspNetCore.FileTransfer.Contract;
-using Welronix.AspNetCore.FileTransfer.Defaults;
 using Welronix.AspNetCore.FileTransfer.Services;
 using System;
 using System.Collections.Specialized;
@@ -134,8 +133,9 @@ namespace Welronix.AspNetCore.FileTransfer
                     {
 
                         // CreateNew throws if the file already exists, so rerunning over leftover
-                        // pieces or an existing target fails instead of overwriting. The response
-                        // body is written even when the status is not a success.
+                        // pieces or an existing target fails instead of overwriting. A status that
+                        // is not a success fails the chunk before any file is created.
+                        result.EnsureSuccessStatusCode();
                         using (var fs = new FileStream(finalOrTmpFilePath, FileMode.CreateNew))
                         {
                             await result.Content.CopyToAsync(fs);
@@ -161,9 +161,9 @@ namespace Welronix.AspNetCore.FileTransfer
             if (this.IsChunkModeEnabled)
             {
                 var name1 = Path.GetFileNameWithoutExtension(_targetFilePath);
-                // GetHashCode on a string can differ between process runs, so the chunk directory
-                // name may change on restart.
-                name1 = name1 + _targetFilePath.GetHashCode();
+                // A hash of the target path that is the same in every process, so a resume after a
+                // restart finds the pieces already on disk.
+                name1 = name1 + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_targetFilePath)));
                 _fileChunkSpec = new FileChunkSpec
                 {
                     Size = this._fileSize,

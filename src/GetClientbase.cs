@@ -46,10 +46,7 @@ namespace Welronix.AspNetCore.FileTransfer
                     // request only.
                     using (var httpResponseMessage = await httpClient.GetAsync(_dstUrl))
                     {
-                        if (!httpResponseMessage.IsSuccessStatusCode)
-                        {
-                            IsGoodState = false;
-                        }
+                        IsGoodState = httpResponseMessage.IsSuccessStatusCode;
 
                         var stream = await httpResponseMessage.Content.ReadAsStreamAsync();
 
@@ -68,10 +65,8 @@ namespace Welronix.AspNetCore.FileTransfer
                                 throw new NullReferenceException();
                             }
 
-                            // Reached even after a non-success status, so the failure flag set
-                            // above is overwritten here and the error body is returned as the
-                            // result.
-                            IsGoodState = true;
+                            // After a non-success status the error body is returned as the
+                            // result; IsGoodState, set from the status above, tells the failure.
                             return json;
                         }
                     }

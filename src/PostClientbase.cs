@@ -42,10 +42,7 @@ namespace Welronix.AspNetCore.FileTransfer
 
                     using (var httpResponseMessage = await httpClient.PostAsync(_dstUrl, content))
                     {
-                        if (!httpResponseMessage.IsSuccessStatusCode)
-                        {
-                            IsGoodState = false;
-                        }
+                        IsGoodState = httpResponseMessage.IsSuccessStatusCode;
 
                         var stream = await httpResponseMessage.Content.ReadAsStreamAsync();
 
@@ -64,9 +61,8 @@ namespace Welronix.AspNetCore.FileTransfer
                                 throw new NullReferenceException();
                             }
 
-                            // This also runs after a non-success status, so IsGoodState ends up
-                            // true and the error body is returned as the result.
-                            IsGoodState = true;
+                            // After a non-success status the error body is returned as the
+                            // result; IsGoodState, set from the status above, tells the failure.
                             return json;
                         }
                     }

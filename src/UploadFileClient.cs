@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using Welronix.AspNetCore.FileTransfer.Defaults;
 using Welronix.AspNetCore.FileTransfer.Services;
 using System.Web;
 using System.Globalization;
@@ -57,6 +56,7 @@ namespace Welronix.AspNetCore.FileTransfer
         private readonly NameValueCollection _postParams;
         private readonly NameValueCollection _httpHeaders;
         private readonly string _boundary;
+        private readonly bool _overwrite;
 
         /// <summary>
         /// Offset of the next byte to send. It advances by the bytes actually read.
@@ -115,6 +115,7 @@ namespace Welronix.AspNetCore.FileTransfer
             _chunkSize = options.ChunkSize;
             _postParams = postParams ?? new NameValueCollection();
             _httpHeaders = httpHeaders ?? new NameValueCollection();
+            _overwrite = options.Overwrite;
 
             if (!String.IsNullOrEmpty(options.FileUniqueId))
             {
@@ -198,6 +199,7 @@ namespace Welronix.AspNetCore.FileTransfer
                         }
                         // The file part is always named "uplTheFile" and uses UniqueFileName, so
                         // every chunk of one upload shares a name.
+                        formData.Add(new StringContent(_overwrite ? "true" : "false"), "overwrite");
                         formData.Add(new ByteArrayContent(toUpload), "uplTheFile", UniqueFileName);
 
                         using (var httpResponseMessage = await httpClient.PostAsync(this._fileTransferUrl, formData))
