@@ -197,9 +197,9 @@ namespace Welronix.AspNetCore.FileTransfer
                         {
                             formData.Add(new StringContent(_postParams[(string)key]), (string)key);
                         }
+                        formData.Add(new StringContent(_overwrite ? "true" : "false"), "overwrite");
                         // The file part is always named "uplTheFile" and uses UniqueFileName, so
                         // every chunk of one upload shares a name.
-                        formData.Add(new StringContent(_overwrite ? "true" : "false"), "overwrite");
                         formData.Add(new ByteArrayContent(toUpload), "uplTheFile", UniqueFileName);
 
                         using (var httpResponseMessage = await httpClient.PostAsync(this._fileTransferUrl, formData))
