@@ -31,38 +31,33 @@ public static class FileTransferServer
             }
 
             var storedName = Path.GetFileName(file.FileName);
-            var overwrite = bool.TryParse(form["overwrite"], out var flag) && flag;
-            if (File.Exists(Path.Combine(storage, storedName)) && !overwrite)
-            {
-                return Results.Conflict();
-            }
-
-            var range = request.GetTypedHeaders().ContentRange;
-            if (range == null)
-            {
-                using (var fs = new FileStream(Path.Combine(storage, storedName), FileMode.Create))
-                {
-                    await file.CopyToAsync(fs);
-                }
-                return Results.Ok(storedName);
-            }
-
             var spec = new FileChunkSpec
             {
                 TargetFileDir = storage,
                 TrustedFileNameForFileStorage = storedName,
-                ChunkDirName = "__" + storedName,
-                Start = range.From.Value,
-                End = range.To.Value,
-                Size = range.Length.Value
+                ChunkDirName = "__" + storedName
             };
-            Directory.CreateDirectory(spec.ChunkDirPath);
-            using (var fs = new FileStream(spec.StreamOutputPath(), FileMode.Create))
+            var overwrite = bool.TryParse(form["overwrite"], out var flag) && flag;
+            if (File.Exists(spec.OutputFilePath) && !overwrite)
+            {
+                return Results.Conflict();
+            }
+
+            // Without Content-Range the part is the whole file; with it, one piece of the file.
+            var range = request.GetTypedHeaders().ContentRange;
+            if (range != null)
+            {
+                spec.Start = range.From.Value;
+                spec.End = range.To.Value;
+                spec.Size = range.Length.Value;
+                Directory.CreateDirectory(spec.ChunkDirPath);
+            }
+            using (var fs = new FileStream(range == null ? spec.OutputFilePath : spec.StreamOutputPath(), FileMode.Create))
             {
                 await file.CopyToAsync(fs);
             }
 
-            if (ChunkService.ChunksComplete(spec, out FileInfo[] chunkFiles))
+            if (range != null && ChunkService.ChunksComplete(spec, out FileInfo[] chunkFiles))
             {
                 await ChunkService.MergeChunks(chunkFiles, spec.OutputFilePath);
                 Directory.Delete(spec.ChunkDirPath, true);
