@@ -178,7 +178,7 @@ namespace Welronix.AspNetCore.FileTransfer
                 }
 
                 // Resuming with startIndex skips earlier ranges, so the merge only succeeds if
-                // those pieces are already on disk.
+                // those pieces are already on disk; otherwise the download fails.
                 while (_fileCursor < _fileSize && IsGoodState)
                 {
                     await TransferChunkAsync();
@@ -200,6 +200,13 @@ namespace Welronix.AspNetCore.FileTransfer
                     {
                     }
  
+                }
+                else if (IsGoodState)
+                {
+                    // The loop ended but the pieces on disk do not cover the file, so the target
+                    // was never written.
+                    IsGoodState = false;
+                    Error = new IOException("The pieces in " + _fileChunkSpec.ChunkDirPath + " do not cover the whole file.");
                 }
             }
             else

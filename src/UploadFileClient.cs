@@ -256,11 +256,17 @@ namespace Welronix.AspNetCore.FileTransfer
             // starting position.
             _fileStream.Seek(_fileCursor, SeekOrigin.Begin);
 
-            // Resume by passing the offset the server already holds. An offset at or past the file
-            // end sends nothing.
+            // Resume by passing the offset the server already holds. An offset at or past the end
+            // of a file that is not empty sends nothing.
             while (_fileCursor < _fileInfo.Length && this.IsGoodState)
             {
 
+                await TransferChunkAsync();
+            }
+
+            // An empty file still goes in one post, so the server holds it as well.
+            if (_fileInfo.Length == 0)
+            {
                 await TransferChunkAsync();
             }
     

@@ -76,6 +76,21 @@ namespace FileTransfer.Tests
         }
 
         [Fact]
+        public async Task ReportsAResumeWhoseEarlierPiecesAreMissing()
+        {
+            var name = _server.Store(ServerFixture.Bytes(50));
+            var target = Path.Combine(ServerFixture.TempDir(), "unmerged.bin");
+            var options = new DownloadFileOptions { ChunkSize = 20, FileSize = 50 };
+            var client = new DownloadFileClient(_server.Url + "/files/" + name, null, options, target);
+
+            await client.StartAsync(20);
+
+            Assert.False(client.IsGoodState);
+            Assert.NotNull(client.Error);
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
         public void ReportsAMissingFileAndWritesNothing()
         {
             var target = Path.Combine(ServerFixture.TempDir(), "missing.bin");
