@@ -45,17 +45,14 @@ namespace FileTransfer.Tests
         }
 
         [Fact]
-        public async Task UploadsALargeFileInRangedPostsThatTheServerMerges()
+        public void UploadsALargeFileInRangedPostsThatTheServerMerges()
         {
             var source = Source(50);
             var options = new UploadFileOptions { ChunkSize = 20, FileUniqueId = "chunked-" + Guid.NewGuid() };
-            using (var client = new UploadFileClient(source, null, options, _server.Url + "/upload", null))
-            {
-                Assert.True(client.IsChunkModeEnabled);
-                await client.StartAsync();
+            var client = Upload(source, options);
 
-                Assert.True(client.IsGoodState);
-            }
+            Assert.True(client.IsChunkModeEnabled);
+            Assert.True(client.IsGoodState);
             Assert.Equal(File.ReadAllBytes(source), _server.Stored(options.FileUniqueId));
             Assert.False(Directory.Exists(Path.Combine(_server.Storage, "__" + options.FileUniqueId)));
         }
