@@ -117,13 +117,13 @@ namespace Welronix.AspNetCore.FileTransfer
                         // The cursor moves before the request is sent, so a failed piece is not
                         // retried by the loop.
                         _fileCursor += chunkSize;
-                        var chunksep = string.Format(CultureInfo.InvariantCulture,
+                        var range = string.Format(CultureInfo.InvariantCulture,
                             "bytes={0}-{1}",
                             _fileChunkSpec.Start,
                             _fileChunkSpec.End);
                         // HTTP ranges are inclusive at both ends, which is why End is Start plus
                         // size minus one.
-                        httpClient.DefaultRequestHeaders.Add("Range", chunksep);
+                        httpClient.DefaultRequestHeaders.Add("Range", range);
 
                         finalOrTmpFilePath = _fileChunkSpec.StreamOutputPath();
                     }
@@ -160,14 +160,14 @@ namespace Welronix.AspNetCore.FileTransfer
             IsGoodState = true;
             if (this.IsChunkModeEnabled)
             {
-                var name1 = Path.GetFileNameWithoutExtension(_targetFilePath);
+                var chunkDirName = Path.GetFileNameWithoutExtension(_targetFilePath);
                 // A hash of the target path that is the same in every process, so a resume after a
                 // restart finds the pieces already on disk.
-                name1 = name1 + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_targetFilePath)));
+                chunkDirName = chunkDirName + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(_targetFilePath)));
                 _fileChunkSpec = new FileChunkSpec
                 {
                     Size = this._fileSize,
-                    ChunkDirName = "__" + name1,
+                    ChunkDirName = "__" + chunkDirName,
                     TargetFileDir = Path.GetDirectoryName(_targetFilePath),
                     TrustedFileNameForFileStorage = Path.GetFileName(_targetFilePath)
                 };
@@ -186,9 +186,7 @@ namespace Welronix.AspNetCore.FileTransfer
 
                 if (IsGoodState && ChunkService.ChunksComplete(_fileChunkSpec, out FileInfo[] chunkFiles))
                 {
-                    var mergeChunkTask = ChunkService.MergeChunks(chunkFiles, _fileChunkSpec.OutputFilePath);
-
-                    await mergeChunkTask;
+                    await ChunkService.MergeChunks(chunkFiles, _fileChunkSpec.OutputFilePath);
 
                     // A failure to remove the chunk directory is ignored; the merged file is
                     // already written.
