@@ -49,7 +49,7 @@ namespace Welronix.AspNetCore.FileTransfer
         /// <summary>
         /// True only when this client opened the stream itself; Dispose closes only such streams.
         /// </summary>
-        private readonly bool _recycleFileStream;
+        private readonly bool _disposeFileStream;
 
         private readonly FileInfo _fileInfo;
         private readonly FileStream _fileStream;
@@ -80,7 +80,7 @@ namespace Welronix.AspNetCore.FileTransfer
         {
             _fileInfo = new FileInfo(sourceFilePath);
             _fileStream = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read);
-            _recycleFileStream = true;
+            _disposeFileStream = true;
             // Chunk mode is on only for files strictly larger than one chunk, so a file of exactly
             // one chunk size goes in a single post without Content-Range.
             IsChunkModeEnabled = (_fileInfo.Length > _chunkSize);
@@ -97,7 +97,7 @@ namespace Welronix.AspNetCore.FileTransfer
         {
             _fileInfo = info;
             _fileStream = fileStream;
-            _recycleFileStream = false;
+            _disposeFileStream = false;
             // A stream passed in by the caller stays open after Dispose; the caller must close it.
             IsChunkModeEnabled = (_fileInfo.Length > _chunkSize);
         }
@@ -155,13 +155,12 @@ namespace Welronix.AspNetCore.FileTransfer
 
 
 
-                    int chunkSize = _chunkSize;
                     // Clipped at the file end. Example: length 50, chunk 20, cursor 40 gives 10
                     // bytes. The cast is safe here because the result is never larger than
-                    // chunkSize.
-                    var readingSize = (_fileCursor + chunkSize > _fileInfo.Length) ? 
+                    // _chunkSize.
+                    var readingSize = (_fileCursor + _chunkSize > _fileInfo.Length) ? 
                         (int)(_fileInfo.Length - _fileCursor) :
-                        chunkSize;
+                        _chunkSize;
 
                     string range = string.Empty;
                     if (this.IsChunkModeEnabled)
@@ -193,9 +192,9 @@ namespace Welronix.AspNetCore.FileTransfer
                         }
 
 
-                        foreach (var key in _postParams.Keys)
+                        foreach (var key in _postParams.AllKeys)
                         {
-                            formData.Add(new StringContent(_postParams[(string)key]), (string)key);
+                            formData.Add(new StringContent(_postParams[key]), key);
                         }
                         formData.Add(new StringContent(_overwrite ? "true" : "false"), "overwrite");
                         // The file part is always named "uplTheFile" and uses UniqueFileName, so
@@ -238,7 +237,7 @@ namespace Welronix.AspNetCore.FileTransfer
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 this.IsGoodState = false;
             }          
@@ -280,7 +279,7 @@ namespace Welronix.AspNetCore.FileTransfer
 
         public void Dispose()
         {
-            if (_recycleFileStream)
+            if (_disposeFileStream)
             {
                 this._fileStream?.Dispose();
             }
