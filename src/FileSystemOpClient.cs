@@ -31,13 +31,13 @@ namespace Welronix.AspNetCore.FileTransfer
             {
                 var reqJson = JsonConvert.SerializeObject(request);
                 var content = new System.Net.Http.StringContent(reqJson, Encoding.UTF8, "application/json");
-                var x = await base.PostInternalAsync(content);
+                var json = await base.PostInternalAsync(content);
                 // A non-success status is not checked here; its body is still parsed and only
                 // IsGoodState shows the status.
-                return JsonConvert.DeserializeObject<FileInfoResponse>(x);
+                return JsonConvert.DeserializeObject<FileInfoResponse>(json);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -52,13 +52,13 @@ namespace Welronix.AspNetCore.FileTransfer
                 var content = new System.Net.Http.StringContent(reqJson, Encoding.UTF8, "application/json");
                 // Runs the post on the thread pool and waits for it, so the caller is blocked
                 // until the reply arrives.
-                var task1 = Task.Run(async () => await base.PostInternalAsync(content));
-                task1.Wait();
+                var postTask = Task.Run(async () => await base.PostInternalAsync(content));
+                postTask.Wait();
 
-                return JsonConvert.DeserializeObject<FileInfoResponse>(task1.Result);
+                return JsonConvert.DeserializeObject<FileInfoResponse>(postTask.Result);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
